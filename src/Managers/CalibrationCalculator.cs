@@ -20,7 +20,7 @@ using DevExpress.Mvvm.POCO;
 
 namespace CalibrationUtilityTool.Managers {
     [POCOViewModel]
-    public class CalibrationCalculator {
+    public class CalibrationCalculator : ICalibrationCalculator {
         #region Properties
 
         private string CurrentChannelName { get; }

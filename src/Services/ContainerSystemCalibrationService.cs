@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
+using Calibration.Configuration.CalibrationTree;
 using Calibration.Configuration.CalibrationTree.Base;
 using Calibration.Configuration.CalibrationTree.ContainerSystem;
 using Calibration.Configuration.Communications;
@@ -143,7 +144,7 @@ namespace CalibrationUtilityTool.Services
 			var accessParameter = GetAccessParameter(containerSystemParameter.AccessParameter.AccessCode);
 
 			var valueParameter = CreateDefaultParameter();
-			valueParameter.ValueType                                                       = ConfigValueType.uint32_T.ToString();
+			valueParameter.ValueType                                                       = ConfigValueType.float32_T.ToString();
 			((ModbusCommunication)valueParameter.Communication).ModbusReadCommand          = ModbusReadCommand.ReadOutputRegisters;
 			((ModbusCommunication)valueParameter.Communication).Register                   = CalibrationValueRegistry;
 			((ModbusCommunication)valueParameter.Communication).Length                     = 2u;
@@ -177,7 +178,7 @@ namespace CalibrationUtilityTool.Services
 
 			//записать значение
 			var valueParameter = CreateDefaultParameter();
-			valueParameter.ValueType                                                       = ConfigValueType.uint32_T.ToString();
+			valueParameter.ValueType                                                       = ConfigValueType.float32_T.ToString();
 			// Replacing a comma with a dot lets values formatted with a comma decimal separator
 			// parse under the invariant culture, for example "1,5" becomes 1.5f.
 			valueParameter.Value                                                           = float.Parse(containerSystemParameter.Value.ToString().Replace(',', '.'), CultureInfo.InvariantCulture);

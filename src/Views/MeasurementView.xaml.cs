@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace CalibrationUtilityTool.Views
+{
+    public partial class MeasurementView : UserControl
+    {
+        public MeasurementView()
+        {
+            InitializeComponent();
+        }
+    }
+}

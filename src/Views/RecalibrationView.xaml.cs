@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace CalibrationUtilityTool.Views
+{
+    public partial class RecalibrationView : UserControl
+    {
+        public RecalibrationView()
+        {
+            InitializeComponent();
+        }
+    }
+}
