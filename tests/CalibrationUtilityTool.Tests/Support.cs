@@ -130,6 +130,19 @@ namespace CalibrationUtilityTool.Tests
 
         public void PumpUntil(Func<bool> condition, int timeoutMs = 30000) => Ui.PumpUntil(condition, timeoutMs);
 
+        /// <summary>Waits for the task while running its continuations, as the UI thread would.</summary>
+        public void Await(Task task)
+        {
+            PumpUntil(() => task.IsCompleted);
+            task.GetAwaiter().GetResult();
+        }
+
+        public T Await<T>(Task<T> task)
+        {
+            Await((Task)task);
+            return task.Result;
+        }
+
         public void Dispose()
         {
             Device.Dispose();
