@@ -7,6 +7,7 @@ using System.Configuration;
 using System.Globalization;
 using System.IO;
 using System.Windows;
+using System.Windows.Markup;
 using CalibrationUtilityTool.CommonObject;
 using CalibrationUtilityTool.Models;
 using CalibrationUtilityTool.ViewModels;
@@ -22,6 +23,9 @@ namespace CalibrationUtilityTool
             base.OnStartup(e);
 
             var options = MainModel.ParseCommandLine(e.Args);
+            // Bindings parse and format typed numbers in the culture that -l chose.
+            FrameworkElement.LanguageProperty.OverrideMetadata(typeof(FrameworkElement),
+                new FrameworkPropertyMetadata(XmlLanguage.GetLanguage(CultureInfo.CurrentCulture.IetfLanguageTag)));
             var settings = ConfigurationManager.AppSettings;
             var treePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, settings["CalibrationTreeFile"]);
 
