@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Calibration.Configuration.CalibrationTree;
 using Calibration.Configuration.Communications;
-using Calibration.Configuration.DataTypes;
 using CalibrationUtilityTool.CommonObject.Communication;
 using BaseParameter = Calibration.Configuration.CalibrationTree.Base.Parameter;
 using DeviceParameter = CalibrationUtilityTool.CommonObject.ConfigurationClasses.Parameter;
@@ -17,13 +16,11 @@ namespace CalibrationUtilityTool.CommonObject
 {
     /// <summary>
     /// A measuring device reached over Modbus TCP, with its calibration tree. Each call opens its
-    /// own connection and sends one request per parameter; calls never overlap on the wire.
+    /// own connection and sends one request per parameter (function 3 to read, 16 to write);
+    /// calls never overlap on the wire.
     /// </summary>
     public class Device
     {
-        private const byte ReadHoldingRegisters = 3;
-        private const byte WriteMultipleRegisters = 16;
-
         /// <summary>
         /// Milliseconds to wait for the connection and for each send or answer.
         /// </summary>
@@ -33,8 +30,6 @@ namespace CalibrationUtilityTool.CommonObject
         /// One request at a time across all callers (a polling loop and a restore may overlap).
         /// </summary>
         private readonly SemaphoreSlim _requestLock = new SemaphoreSlim(1, 1);
-
-        private ushort _transactionId;
 
         public Device(CalibrationTree calibrationTree, string host, int port, byte address, string deviceName, string deviceId)
         {
@@ -52,57 +47,46 @@ namespace CalibrationUtilityTool.CommonObject
 
         public DeviceCommunication DeviceCommunication { get; }
 
+        private enum RegisterKind
+        {
+            None,
+            Integer,
+            Float
+        }
+
         /// <summary>
         /// Reads the parameters. Returns one entry per parameter, with a null value where the device
         /// refused the read or the registers could not be converted; returns an empty dictionary when
         /// the device does not answer.
         /// </summary>
-        public async Task<Dictionary<DeviceParameter, object>> ReadParameters(IEnumerable<BaseParameter> parameters)
+        public Task<Dictionary<DeviceParameter, object>> ReadParameters(IEnumerable<BaseParameter> parameters)
         {
             var items = parameters.ToList();
-            var result = new Dictionary<DeviceParameter, object>();
-            if (items.Count == 0)
+            return RunAlone(() =>
             {
-                return result;
-            }
-
-            await _requestLock.WaitAsync().ConfigureAwait(false);
-            try
-            {
-                return await Task.Run(() =>
+                var result = new Dictionary<DeviceParameter, object>();
+                try
                 {
-                    try
+                    using (var client = new TcpClient { ReceiveTimeout = TimeoutMs, SendTimeout = TimeoutMs })
                     {
-                        using (var client = Connect())
+                        Connect(client);
+                        foreach (var parameter in items)
                         {
-                            var stream = client.GetStream();
-                            foreach (var parameter in items)
-                            {
-                                var key = new DeviceParameter { Name = parameter.Name, CommunicationParameters = parameter.Communication };
-                                var modbus = parameter.Communication as ModbusCommunication;
-                                object value = null;
-                                if (modbus != null && GetKind(parameter.ValueType, modbus.Length) != RegisterKind.None)
-                                {
-                                    var registers = Transact(stream, ReadHoldingRegisters, modbus.Register, (ushort)modbus.Length, null);
-                                    value = registers == null ? null : Decode(parameter.ValueType, registers);
-                                }
-
-                                result[key] = value;
-                            }
+                            var modbus = (ModbusCommunication)parameter.Communication;
+                            var kind = GetKind(parameter.ValueType, modbus.Length);
+                            var registers = kind == RegisterKind.None ? null : Transact(client.GetStream(), modbus.Register, (int)modbus.Length, null);
+                            var key = new DeviceParameter { Name = parameter.Name, CommunicationParameters = parameter.Communication };
+                            result[key] = registers == null ? null : Decode(kind, parameter.ValueType, registers);
                         }
+                    }
+                }
+                catch (Exception ex) when (ex is IOException || ex is SocketException || ex is AggregateException)
+                {
+                    result.Clear();
+                }
 
-                        return result;
-                    }
-                    catch (Exception ex) when (IsConnectionFailure(ex))
-                    {
-                        return new Dictionary<DeviceParameter, object>();
-                    }
-                }).ConfigureAwait(false);
-            }
-            finally
-            {
-                _requestLock.Release();
-            }
+                return result;
+            });
         }
 
         /// <summary>
@@ -110,91 +94,70 @@ namespace CalibrationUtilityTool.CommonObject
         /// are not sent. With nothing written, the status is ValueNotWriten if the device refused any
         /// parameter and DataError otherwise.
         /// </summary>
-        public async Task<ReadWriteResult> WriteParameters(IEnumerable<BaseParameter> parameters)
+        public Task<ReadWriteResult> WriteParameters(IEnumerable<BaseParameter> parameters)
         {
             var items = parameters.ToList();
-            var updated = new List<DeviceParameter>();
-            var failed = new List<string>();
-            if (items.Count == 0)
+            return RunAlone(() =>
             {
-                return new ReadWriteResult(ReadWriteStatus.Ok, updated, failed);
-            }
+                var updated = new List<DeviceParameter>();
+                var failed = new List<string>();
+                var refused = false;
+                using (var client = new TcpClient { ReceiveTimeout = TimeoutMs, SendTimeout = TimeoutMs })
+                {
+                    for (var index = 0; index < items.Count; index++)
+                    {
+                        var parameter = items[index];
+                        var modbus = (ModbusCommunication)parameter.Communication;
+                        var registers = Encode(GetKind(parameter.ValueType, modbus.Length), modbus.Length, parameter.Value);
+                        if (registers == null)
+                        {
+                            failed.Add(parameter.Name);
+                            continue;
+                        }
 
-            var refused = 0;
-            var connectionError = false;
+                        try
+                        {
+                            if (!client.Connected)
+                            {
+                                Connect(client);
+                            }
+
+                            if (Transact(client.GetStream(), modbus.Register, registers.Length, registers) == null)
+                            {
+                                refused = true;
+                                failed.Add(parameter.Name);
+                                continue;
+                            }
+                        }
+                        catch (Exception ex) when (ex is IOException || ex is SocketException || ex is AggregateException)
+                        {
+                            failed.AddRange(items.Skip(index).Select(item => item.Name));
+                            return new ReadWriteResult(ReadWriteStatus.ConnectionError, updated, failed);
+                        }
+
+                        updated.Add(new DeviceParameter { Name = parameter.Name, CommunicationParameters = parameter.Communication, Value = parameter.Value });
+                    }
+                }
+
+                var status = failed.Count == 0 ? ReadWriteStatus.Ok
+                    : updated.Count > 0 ? ReadWriteStatus.SomethingWriten
+                    : refused ? ReadWriteStatus.ValueNotWriten
+                    : ReadWriteStatus.DataError;
+                return new ReadWriteResult(status, updated, failed);
+            });
+        }
+
+        private async Task<T> RunAlone<T>(Func<T> exchange)
+        {
             await _requestLock.WaitAsync().ConfigureAwait(false);
             try
             {
-                await Task.Run(() =>
-                {
-                    TcpClient client = null;
-                    var index = 0;
-                    try
-                    {
-                        for (; index < items.Count; index++)
-                        {
-                            var parameter = items[index];
-                            var modbus = parameter.Communication as ModbusCommunication;
-                            var registers = modbus == null ? null : Encode(parameter.ValueType, modbus.Length, parameter.Value);
-                            if (registers == null)
-                            {
-                                failed.Add(parameter.Name);
-                                continue;
-                            }
-
-                            client = client ?? Connect();
-                            if (Transact(client.GetStream(), WriteMultipleRegisters, modbus.Register, (ushort)registers.Length, registers) == null)
-                            {
-                                refused++;
-                                failed.Add(parameter.Name);
-                                continue;
-                            }
-
-                            updated.Add(new DeviceParameter { Name = parameter.Name, CommunicationParameters = parameter.Communication, Value = parameter.Value });
-                        }
-                    }
-                    catch (Exception ex) when (IsConnectionFailure(ex))
-                    {
-                        connectionError = true;
-                        failed.AddRange(items.Skip(index).Select(parameter => parameter.Name));
-                    }
-                    finally
-                    {
-                        client?.Dispose();
-                    }
-                }).ConfigureAwait(false);
+                return await Task.Run(exchange).ConfigureAwait(false);
             }
             finally
             {
                 _requestLock.Release();
             }
-
-            ReadWriteStatus status;
-            if (connectionError)
-            {
-                status = ReadWriteStatus.ConnectionError;
-            }
-            else if (failed.Count == 0)
-            {
-                status = ReadWriteStatus.Ok;
-            }
-            else if (updated.Count > 0)
-            {
-                status = ReadWriteStatus.SomethingWriten;
-            }
-            else
-            {
-                status = refused > 0 ? ReadWriteStatus.ValueNotWriten : ReadWriteStatus.DataError;
-            }
-
-            return new ReadWriteResult(status, updated, failed);
-        }
-
-        private enum RegisterKind
-        {
-            None,
-            Integer,
-            Float
         }
 
         /// <summary>
@@ -205,12 +168,12 @@ namespace CalibrationUtilityTool.CommonObject
         {
             switch (valueType)
             {
-                case nameof(ConfigValueType.uint8_T):
-                case nameof(ConfigValueType.uint16_T):
-                case nameof(ConfigValueType.uint32_T):
+                case "uint8_T":
+                case "uint16_T":
+                case "uint32_T":
                 case "UInteger":
                     return length == 1 || length == 2 ? RegisterKind.Integer : RegisterKind.None;
-                case nameof(ConfigValueType.float32_T):
+                case "float32_T":
                 case "Float":
                 case "DecimalWithErrorCode":
                     return length == 2 ? RegisterKind.Float : RegisterKind.None;
@@ -223,9 +186,9 @@ namespace CalibrationUtilityTool.CommonObject
         /// Turns registers (high word first) into a long, a double that prints as the float does, or
         /// for a NaN "DecimalWithErrorCode" the text "Error N" with N the code in its low 16 bits.
         /// </summary>
-        private static object Decode(string valueType, ushort[] registers)
+        private static object Decode(RegisterKind kind, string valueType, ushort[] registers)
         {
-            if (GetKind(valueType, (uint)registers.Length) == RegisterKind.Integer)
+            if (kind == RegisterKind.Integer)
             {
                 return registers.Length == 1 ? registers[0] : ((long)registers[0] << 16) | registers[1];
             }
@@ -243,9 +206,8 @@ namespace CalibrationUtilityTool.CommonObject
         /// <summary>
         /// Turns a value into registers (high word first), or null when it does not convert.
         /// </summary>
-        private static ushort[] Encode(string valueType, uint length, object value)
+        private static ushort[] Encode(RegisterKind kind, uint length, object value)
         {
-            var kind = GetKind(valueType, length);
             if (value == null || kind == RegisterKind.None)
             {
                 return null;
@@ -253,20 +215,13 @@ namespace CalibrationUtilityTool.CommonObject
 
             try
             {
-                uint bits;
-                if (kind == RegisterKind.Float)
+                var number = Convert.ToDouble(value, CultureInfo.InvariantCulture);
+                var bits = kind == RegisterKind.Float
+                    ? BitConverter.ToUInt32(BitConverter.GetBytes((float)number), 0)
+                    : Convert.ToUInt32(number);
+                if (length == 1)
                 {
-                    bits = BitConverter.ToUInt32(BitConverter.GetBytes((float)Convert.ToDouble(value, CultureInfo.InvariantCulture)), 0);
-                }
-                else
-                {
-                    bits = value is string
-                        ? Convert.ToUInt32(Convert.ToDouble(value, CultureInfo.InvariantCulture))
-                        : Convert.ToUInt32(value, CultureInfo.InvariantCulture);
-                    if (length == 1)
-                    {
-                        return bits > ushort.MaxValue ? null : new[] { (ushort)bits };
-                    }
+                    return bits > ushort.MaxValue ? null : new[] { (ushort)bits };
                 }
 
                 return new[] { (ushort)(bits >> 16), (ushort)bits };
@@ -277,89 +232,54 @@ namespace CalibrationUtilityTool.CommonObject
             }
         }
 
-        private TcpClient Connect()
+        private void Connect(TcpClient client)
         {
-            var client = new TcpClient { ReceiveTimeout = TimeoutMs, SendTimeout = TimeoutMs, NoDelay = true };
-            try
+            if (!client.ConnectAsync(DeviceCommunication.Host, DeviceCommunication.Port).Wait(TimeoutMs))
             {
-                var connect = client.ConnectAsync(DeviceCommunication.Host, DeviceCommunication.Port);
-                if (!connect.Wait(TimeoutMs))
-                {
-                    connect.ContinueWith(task => task.Exception, TaskContinuationOptions.OnlyOnFaulted);
-                    throw new IOException("The device did not accept the connection in time");
-                }
-
-                return client;
+                throw new IOException("The device did not accept the connection in time");
             }
-            catch
-            {
-                client.Dispose();
-                throw;
-            }
-        }
-
-        private static bool IsConnectionFailure(Exception ex)
-        {
-            return ex is IOException || ex is SocketException || ex is AggregateException || ex is ObjectDisposedException;
         }
 
         /// <summary>
-        /// Sends one request and waits for its answer. Returns the registers read (function 3), the
-        /// registers written (function 16), or null for a Modbus exception answer. Throws
-        /// IOException when the answer is missing or malformed.
+        /// Sends one request, function 16 with the values or else function 3, and waits for its
+        /// answer. Returns the registers read or written, or null for a Modbus exception answer.
         /// </summary>
-        private ushort[] Transact(NetworkStream stream, byte function, ushort register, ushort count, ushort[] values)
+        private ushort[] Transact(Stream stream, ushort register, int count, ushort[] values)
         {
-            var transactionId = unchecked(++_transactionId);
-            var pdu = new List<byte> { function, (byte)(register >> 8), (byte)register, (byte)(count >> 8), (byte)count };
+            var function = (byte)(values == null ? 3 : 16);
+            var request = new List<byte> { 0, 0, 0, 0, 0, 0, DeviceCommunication.Address, function, (byte)(register >> 8), (byte)register, 0, (byte)count };
             if (values != null)
             {
-                pdu.Add((byte)(values.Length * 2));
+                request.Add((byte)(count * 2));
                 foreach (var value in values)
                 {
-                    pdu.Add((byte)(value >> 8));
-                    pdu.Add((byte)value);
+                    request.Add((byte)(value >> 8));
+                    request.Add((byte)value);
                 }
             }
 
-            var frame = new List<byte>
-            {
-                (byte)(transactionId >> 8), (byte)transactionId, 0, 0,
-                (byte)((pdu.Count + 1) >> 8), (byte)(pdu.Count + 1), DeviceCommunication.Address
-            };
-            frame.AddRange(pdu);
-            stream.Write(frame.ToArray(), 0, frame.Count);
+            request[5] = (byte)(request.Count - 6);
+            stream.Write(request.ToArray(), 0, request.Count);
 
             var header = ReadExactly(stream, 7);
-            var length = (header[4] << 8) | header[5];
-            if (((header[0] << 8) | header[1]) != transactionId || header[2] != 0 || header[3] != 0 || length < 3 || length > 254)
-            {
-                throw new IOException("Unexpected Modbus answer header");
-            }
-
-            var answer = ReadExactly(stream, length - 1);
-            if (answer[0] == (function | 0x80))
+            var answer = ReadExactly(stream, ((header[4] << 8) | header[5]) - 1);
+            if (answer[0] != function)
             {
                 return null;
             }
 
-            if (answer[0] == WriteMultipleRegisters && function == WriteMultipleRegisters && length == 6)
+            if (values != null)
             {
                 return values;
             }
 
-            if (answer[0] == ReadHoldingRegisters && function == ReadHoldingRegisters && answer[1] == count * 2 && length == 3 + count * 2)
+            var registers = new ushort[count];
+            for (var i = 0; i < count; i++)
             {
-                var registers = new ushort[count];
-                for (var i = 0; i < count; i++)
-                {
-                    registers[i] = (ushort)((answer[2 + i * 2] << 8) | answer[3 + i * 2]);
-                }
-
-                return registers;
+                registers[i] = (ushort)((answer[2 + i * 2] << 8) | answer[3 + i * 2]);
             }
 
-            throw new IOException("Unexpected Modbus answer");
+            return registers;
         }
 
         private static byte[] ReadExactly(Stream stream, int count)

@@ -1,5 +1,6 @@
 // Stand-in for DevExpress MVVM (outside code that no registry serves): the command behind the generated XCommand properties.
 using System;
+using System.Threading.Tasks;
 using System.Windows.Input;
 
 namespace DevExpress.Mvvm
@@ -11,7 +12,13 @@ namespace DevExpress.Mvvm
 
         public DelegateCommand(Action execute)
         {
-            _execute = execute ?? throw new ArgumentNullException(nameof(execute));
+            _execute = execute;
+        }
+
+        /// <summary>The task is let go, as a command has nobody to await it.</summary>
+        public DelegateCommand(Func<Task> execute)
+        {
+            _execute = () => execute();
         }
 
         public event EventHandler CanExecuteChanged

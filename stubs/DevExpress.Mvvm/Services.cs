@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 
 namespace DevExpress.Mvvm
 {
-    /// <summary>A button of a dialog; the view models pass empty lists of them.</summary>
     public class UICommand
     {
     }

@@ -10,23 +10,21 @@ namespace DeviceSimulator
     /// the loopback address. A register holds what was last written to it. Writing a 32-bit access
     /// value (high word first) whose high word is 0x1326 to 0xF0B0..0xF0B1 selects coefficient
     /// id = its low word; 0xF0B2..0xF0B3 then read and write that coefficient's own two registers.
-    /// Exceptions: 1 for other functions, 2 for a range past 65535 or a bad count, 3 for an access
-    /// value whose high word is not 0x1326, 4 for coefficient access with no coefficient selected.
+    /// Exceptions: 1 for other functions, 2 for a range past 65535, 3 for an access value whose
+    /// high word is not 0x1326, 4 for coefficient access with no coefficient selected.
     /// </summary>
     public class ModbusDeviceSimulator : IDisposable
     {
-        public const ushort AccessRegister = 0xF0B0;
-        public const ushort ValueRegister = 0xF0B2;
+        private const int AccessRegister = 0xF0B0;
+        private const int ValueRegister = 0xF0B2;
         private const ushort AccessKey = 0x1326;
 
-        private readonly HashSet<TcpClient> _clients = new HashSet<TcpClient>();
-        private readonly int _requestedPort;
-        private TcpListener _listener;
+        private readonly TcpListener _listener;
         private int? _selectedCoefficient;
 
         public ModbusDeviceSimulator(int port)
         {
-            _requestedPort = port;
+            _listener = new TcpListener(IPAddress.Loopback, port);
         }
 
         /// <summary>
@@ -47,33 +45,19 @@ namespace DeviceSimulator
 
         public void Start()
         {
-            _listener = new TcpListener(IPAddress.Loopback, _requestedPort);
             _listener.Start();
             Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
-            _ = AcceptLoopAsync(_listener);
+            _ = AcceptLoopAsync();
         }
 
         /// <summary>
-        /// Stops listening and closes the open connections.
+        /// Stops listening: new connections are refused. Stopping again does nothing.
         /// </summary>
         public void Stop()
         {
-            _listener?.Stop();
-            _listener = null;
-            lock (_clients)
-            {
-                foreach (var client in _clients)
-                {
-                    client.Dispose();
-                }
-
-                _clients.Clear();
-            }
+            _listener.Stop();
         }
 
-        /// <summary>
-        /// Same as Stop.
-        /// </summary>
         public void Dispose()
         {
             Stop();
@@ -86,7 +70,7 @@ namespace DeviceSimulator
         {
             lock (Registers)
             {
-                return ToFloat(Registers[register], Registers[(ushort)(register + 1)]);
+                return BitConverter.UInt32BitsToSingle(((uint)Registers[register] << 16) | Registers[register + 1]);
             }
         }
 
@@ -99,7 +83,7 @@ namespace DeviceSimulator
             lock (Registers)
             {
                 Registers[register] = (ushort)(bits >> 16);
-                Registers[(ushort)(register + 1)] = (ushort)bits;
+                Registers[register + 1] = (ushort)bits;
             }
         }
 
@@ -110,79 +94,39 @@ namespace DeviceSimulator
         {
             lock (Registers)
             {
-                return Coefficients.TryGetValue(id, out var words) ? ToFloat(words[0], words[1]) : 0f;
-            }
-        }
-
-        private static float ToFloat(ushort high, ushort low)
-        {
-            return BitConverter.UInt32BitsToSingle(((uint)high << 16) | low);
-        }
-
-        private async Task AcceptLoopAsync(TcpListener listener)
-        {
-            while (true)
-            {
-                TcpClient client;
-                try
-                {
-                    client = await listener.AcceptTcpClientAsync();
-                }
-                catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException || ex is InvalidOperationException)
-                {
-                    return;
-                }
-
-                lock (_clients)
-                {
-                    _clients.Add(client);
-                }
-
-                _ = ServeAsync(client);
+                return Coefficients.TryGetValue(id, out var words) ? BitConverter.UInt32BitsToSingle(((uint)words[0] << 16) | words[1]) : 0f;
             }
         }
 
         /// <summary>
-        /// Answers one request after another until the client closes or sends a malformed frame.
+        /// Serves each client until it closes; ends with an exception once the listener stops.
+        /// </summary>
+        private async Task AcceptLoopAsync()
+        {
+            while (true)
+            {
+                _ = ServeAsync(await _listener.AcceptTcpClientAsync());
+            }
+        }
+
+        /// <summary>
+        /// Answers one request after another; ends with an exception once the client closes.
         /// </summary>
         private async Task ServeAsync(TcpClient client)
         {
             using (client)
             {
-                try
+                var stream = client.GetStream();
+                var header = new byte[7];
+                while (true)
                 {
-                    var stream = client.GetStream();
-                    var header = new byte[7];
-                    while (true)
-                    {
-                        await stream.ReadExactlyAsync(header);
-                        var length = (header[4] << 8) | header[5];
-                        if (header[2] != 0 || header[3] != 0 || length < 2 || length > 254)
-                        {
-                            return;
-                        }
-
-                        var pdu = new byte[length - 1];
-                        await stream.ReadExactlyAsync(pdu);
-                        var answer = Handle(pdu);
-                        var frame = new byte[7 + answer.Length];
-                        Array.Copy(header, frame, 4);
-                        frame[4] = (byte)((answer.Length + 1) >> 8);
-                        frame[5] = (byte)(answer.Length + 1);
-                        frame[6] = header[6];
-                        answer.CopyTo(frame, 7);
-                        await stream.WriteAsync(frame);
-                    }
-                }
-                catch (Exception ex) when (ex is IOException || ex is SocketException || ex is ObjectDisposedException)
-                {
-                }
-                finally
-                {
-                    lock (_clients)
-                    {
-                        _clients.Remove(client);
-                    }
+                    await stream.ReadExactlyAsync(header);
+                    var pdu = new byte[((header[4] << 8) | header[5]) - 1];
+                    await stream.ReadExactlyAsync(pdu);
+                    var answer = Handle(pdu);
+                    header[4] = (byte)((answer.Length + 1) >> 8);
+                    header[5] = (byte)(answer.Length + 1);
+                    await stream.WriteAsync(header.Concat(answer).ToArray());
                 }
             }
         }
@@ -198,14 +142,9 @@ namespace DeviceSimulator
                 return Fail(function, 1);
             }
 
-            if (pdu.Length < 5)
-            {
-                return Fail(function, 3);
-            }
-
             var start = (pdu[1] << 8) | pdu[2];
             var count = (pdu[3] << 8) | pdu[4];
-            if (count < 1 || count > (function == 3 ? 125 : 123) || start + count > 65536)
+            if (start + count > 65536)
             {
                 return Fail(function, 2);
             }
@@ -219,22 +158,19 @@ namespace DeviceSimulator
                     answer[1] = (byte)(count * 2);
                     for (var i = 0; i < count; i++)
                     {
-                        int word;
-                        if (!TryGet(start + i, out word))
+                        var register = start + i;
+                        var isValue = register == ValueRegister || register == ValueRegister + 1;
+                        if (isValue && _selectedCoefficient == null)
                         {
                             return Fail(function, 4);
                         }
 
+                        var word = isValue ? GetCoefficient(_selectedCoefficient.Value)[register - ValueRegister] : Registers[register];
                         answer[2 + i * 2] = (byte)(word >> 8);
                         answer[3 + i * 2] = (byte)word;
                     }
 
                     return answer;
-                }
-
-                if (pdu.Length != 6 + count * 2 || pdu[5] != count * 2)
-                {
-                    return Fail(function, 3);
                 }
 
                 var values = new ushort[count];
@@ -244,29 +180,8 @@ namespace DeviceSimulator
                 }
 
                 var error = Write(start, values);
-                return error != 0 ? Fail(function, error) : new[] { pdu[0], pdu[1], pdu[2], pdu[3], pdu[4] };
+                return error != 0 ? Fail(function, error) : pdu.Take(5).ToArray();
             }
-        }
-
-        /// <summary>
-        /// Reads one register, routing 0xF0B2..0xF0B3 to the selected coefficient.
-        /// </summary>
-        private bool TryGet(int register, out int word)
-        {
-            word = 0;
-            if (register == ValueRegister || register == ValueRegister + 1)
-            {
-                if (_selectedCoefficient == null)
-                {
-                    return false;
-                }
-
-                word = GetCoefficient(_selectedCoefficient.Value)[register - ValueRegister];
-                return true;
-            }
-
-            word = Registers[register];
-            return true;
         }
 
         /// <summary>

@@ -7,32 +7,12 @@ namespace DeviceSimulator
         /// <summary>
         /// Usage: DeviceSimulator [port] (default 5020).
         /// </summary>
-        public static int Main(string[] args)
+        public static void Main(string[] args)
         {
-            var port = 5020;
-            if (args.Length > 0 && !int.TryParse(args[0], out port))
-            {
-                Console.Error.WriteLine("Usage: DeviceSimulator [port]");
-                return 2;
-            }
-
-            // Not disposed: ProcessExit may still set it after Main has returned.
-            var stop = new ManualResetEventSlim();
-            using (var simulator = new ModbusDeviceSimulator(port))
-            {
-                Console.CancelKeyPress += (sender, e) =>
-                {
-                    e.Cancel = true;
-                    stop.Set();
-                };
-                AppDomain.CurrentDomain.ProcessExit += (sender, e) => stop.Set();
-
-                simulator.Start();
-                Console.WriteLine("Device stand-in listening on 127.0.0.1:" + simulator.Port);
-                stop.Wait();
-            }
-
-            return 0;
+            using var simulator = new ModbusDeviceSimulator(args.Length > 0 ? int.Parse(args[0]) : 5020);
+            simulator.Start();
+            Console.WriteLine("Device stand-in listening on 127.0.0.1:" + simulator.Port);
+            Thread.Sleep(Timeout.Infinite);
         }
     }
 }
