@@ -39,19 +39,21 @@ namespace CalibrationUtilityTool.Tests
         }
 
         /// <summary>Calibrates all channels of the R sensor, the device reading the given temperatures.</summary>
-        private static MeasurementViewModel CalibrateR(Rig rig, string calibrationCase = null, double typed = 0)
+        private static void CalibrateR(Rig rig, string calibrationCase = null, double typed = 0)
         {
-            var temperatures = new[] { 2.5, 102.5, 202.5 };
-            var step = Start<MeasurementViewModel>(rig, 0, R, Resources.AllChannels, calibrationCase);
+            CalibrateRFrom(rig, Start<MeasurementViewModel>(rig, 0, R, Resources.AllChannels, calibrationCase), typed);
+        }
+
+        private static void CalibrateRFrom(Rig rig, MeasurementViewModel step, double typed = 0)
+        {
             foreach (var register in new ushort[] { 260, 262 })
             {
-                foreach (var t in temperatures)
+                foreach (var t in new[] { 2.5, 102.5, 202.5 })
                 {
                     PressNext(rig, step, r => { r.Device.WriteFloat(register, (float)t); step.TargetSignal.Value = typed; });
                 }
             }
             rig.PumpUntil(() => rig.Step is CalibrationResultsViewModel);
-            return step;
         }
 
         [Fact]
@@ -113,18 +115,6 @@ namespace CalibrationUtilityTool.Tests
             Assert.Equal(Math.Round((double)rig.Tree.Inputs.Sensors[1].Channels[0].CalibrationAlgorithm.CalibrationCoefficients[0].Value, 3),
                 results.Coefficients[0].Coefficient1.Value);
             Assert.True(results.IsCoefficient3ColumnVisible);
-        }
-
-        private static void CalibrateRFrom(Rig rig, MeasurementViewModel step)
-        {
-            foreach (var register in new ushort[] { 260, 262 })
-            {
-                foreach (var t in new[] { 2.5, 102.5, 202.5 })
-                {
-                    PressNext(rig, step, r => r.Device.WriteFloat(register, (float)t));
-                }
-            }
-            rig.PumpUntil(() => rig.Step is CalibrationResultsViewModel);
         }
 
         [Fact]
