@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Threading.Tasks;
 using CalibrationUtilityTool.DataTypes;
+using CalibrationUtilityTool.Localization.Properties;
 using CalibrationUtilityTool.Models;
 using CalibrationUtilityTool.ViewModels.CalibrationViewModels;
 using DevExpress.Mvvm;
@@ -46,13 +47,15 @@ namespace CalibrationUtilityTool.ViewModels
         }
 
         /// <summary>
-        /// Opens the factory calibration of the input sensor and channel selected in the settings
-        /// step; its view runs DoCalibration when it loads.
+        /// Opens the factory calibration of the inputs' TCJ sensor: on the channel selected in the
+        /// settings step when that step shows the TCJ sensor, else on all its channels. Its view
+        /// runs DoCalibration when it loads.
         /// </summary>
         public void FactoryCalibration()
         {
-            var sensor = Model.Device.CalibrationTree.Inputs.Sensors.FirstOrDefault(s => s.FullName == SettingsViewModel.SelectedSensor);
-            CalibrationStepContentControl = FactoryCalibrationViewModel.Create(this, sensor, SettingsViewModel.SelectedChannel, SettingsViewModel.SelectedCalibrationCase);
+            var sensor = Model.Device.CalibrationTree.Inputs.Sensors.FirstOrDefault(s => s.SensorName == "TCJ");
+            var channel = sensor?.FullName == SettingsViewModel.SelectedSensor ? SettingsViewModel.SelectedChannel : Resources.AllChannels;
+            CalibrationStepContentControl = FactoryCalibrationViewModel.Create(this, sensor, channel, SettingsViewModel.SelectedCalibrationCase);
         }
 
         /// <summary>

@@ -1,5 +1,5 @@
 // Stand-in for the maker's calculation library (Calibration.Calculation), which is not to be had:
-// least-squares polynomial fits of nominal Y on measured X.
+// least-squares fits of nominal Y on measured X, an offset for one coefficient, else a polynomial.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -7,7 +7,7 @@ using Calibration.Calculation.Models;
 
 namespace Calibration.Calculation
 {
-    /// <summary>One algorithm for each coefficient count: 1, 2 or 3 polynomial terms.</summary>
+    /// <summary>One algorithm for each coefficient count: an offset (Y = X + c0), or 2 or 3 polynomial terms.</summary>
     public enum TypeAlgorithm
     {
         Constant = 1,
@@ -66,7 +66,8 @@ namespace Calibration.Calculation.Factories
         }
 
         /// <summary>
-        /// Solves the normal equations (sum x^(i+j)) c = (sum y x^i) by Gaussian elimination.
+        /// One term corrects an offset, Y = X + c0, whose least-squares value is the mean of Y - X.
+        /// More terms solve the normal equations (sum x^(i+j)) c = (sum y x^i) by Gaussian elimination.
         /// </summary>
         public CalculationResult Calculate(List<CheckPoint> checkPoints)
         {
@@ -77,6 +78,10 @@ namespace Calibration.Calculation.Factories
             if (checkPoints.Select(point => point.X).Distinct().Count() < Terms)
             {
                 throw new CalibrationCalculationException("The measured values cannot determine the coefficients.");
+            }
+            if (Terms == 1)
+            {
+                return new CalculationResult { CalibrationCoeffsArray = new[] { checkPoints.Average(point => point.Y - point.X) } };
             }
             var n = Terms;
             var a = new double[n, n + 1];

@@ -10,7 +10,7 @@ namespace Calibration.Configuration.CalibrationTree.Base
         public string Name { get; set; }
 
         /// <summary>Current, default and backed-up values; typed in the XML with xsi:type.</summary>
-        public object Value { get; set; }
+        public virtual object Value { get; set; }
         public object DefaultValue { get; set; }
         public object BackupValue { get; set; }
 

@@ -101,7 +101,19 @@ namespace Calibration.Configuration.CalibrationTree
     {
         public double XValue { get; set; }
         public double YValue { get; set; }
+
+        /// <summary>The current Value is what was set on the device; a new Value clears it.</summary>
         public bool WasSet { get; set; }
+
+        public override object Value
+        {
+            get => base.Value;
+            set
+            {
+                base.Value = value;
+                WasSet = false;
+            }
+        }
 
         /// <summary>The largest allowed distance of Value from DefaultValue.</summary>
         public double Error { get; set; }

@@ -44,9 +44,9 @@ namespace CalibrationUtilityTool.Tests
             CalibrateRFrom(rig, Start<MeasurementViewModel>(rig, 0, R, Resources.AllChannels, calibrationCase), typed);
         }
 
-        private static void CalibrateRFrom(Rig rig, MeasurementViewModel step, double typed = 0)
+        private static void CalibrateRFrom(Rig rig, MeasurementViewModel step, double typed = 0, ushort[] registers = null)
         {
-            foreach (var register in new ushort[] { 260, 262 })
+            foreach (var register in registers ?? new ushort[] { 260, 262 })
             {
                 foreach (var t in new[] { 2.5, 102.5, 202.5 })
                 {
@@ -191,7 +191,7 @@ namespace CalibrationUtilityTool.Tests
         }
 
         [Fact]
-        public void Cancel_during_calibration_restores_settings_and_coefficients()
+        public void Cancel_restores_settings_and_coefficients_and_keeps_what_was_written()
         {
             using var rig = new Rig();
             rig.Device.Registers[ModeChannel1] = 7;
@@ -205,6 +205,23 @@ namespace CalibrationUtilityTool.Tests
             Assert.Equal(7, rig.Device.Registers[ModeChannel1]);
             Assert.Equal(1.0019531f, rig.Device.ReadCoefficient(0x822));
             Assert.Same(rig.Main.SettingsViewModel, rig.Step);
+
+            // Cancel in signal checking keeps the coefficients just written ...
+            CalibrateRFrom(rig, Start<MeasurementViewModel>(rig, 0, R, "Channel 1"), registers: new ushort[] { 260 });
+            ((CalibrationResultsViewModel)rig.Step).Next();
+            rig.PumpUntil(() => rig.Step is SignalCheckingViewModel);
+            var written = new[] { 0x821, 0x822, 0x823 }.Select(rig.Device.ReadCoefficient).ToArray();
+            Assert.NotEqual(1.0019531f, written[1]);
+            ((SignalCheckingViewModel)rig.Step).Cancel();
+            Assert.Equal(7, rig.Device.Registers[ModeChannel1]);
+            Assert.Equal(written, new[] { 0x821, 0x822, 0x823 }.Select(rig.Device.ReadCoefficient));
+
+            // ... and a second calibration in the same run, canceled, puts them back.
+            step = Start<MeasurementViewModel>(rig, 0, R, "Channel 1");
+            rig.PumpUntil(() => step.NextButtonIsEnabled);
+            Assert.Equal(1f, rig.Device.ReadCoefficient(0x822));
+            step.Cancel();
+            Assert.Equal(written, new[] { 0x821, 0x822, 0x823 }.Select(rig.Device.ReadCoefficient));
         }
 
         [Fact]
@@ -226,7 +243,9 @@ namespace CalibrationUtilityTool.Tests
             PressNext(rig, step);
             rig.PumpUntil(() => rig.Step is CalibrationResultsViewModel);
             Assert.Contains("Error 5", Assert.Single(infos));
-            Assert.Equal(24.75, rig.Tree.Inputs.Sensors[0].Channels[0].CalibrationAlgorithm.CalibrationCoefficients[0].XValue);
+            var t0 = rig.Tree.Inputs.Sensors[0].Channels[0].CalibrationAlgorithm.CalibrationCoefficients[0];
+            Assert.Equal(24.75, t0.XValue);
+            Assert.Equal(0.25, (double)t0.Value, 6);
 
             step = Start<MeasurementViewModel>(rig, 0, TCJ, "Channel 1");
             rig.Device.Registers[256] = 0x7FC0;
@@ -236,23 +255,38 @@ namespace CalibrationUtilityTool.Tests
             Assert.Equal(2, errors.Shown.Count);
         }
 
-        [Fact]
-        public void Factory_calibration_of_TCJ_writes_the_coefficients_and_opens_signal_checking()
+        private static void FactoryCalibration(Rig rig)
         {
-            using var rig = new Rig();
-            rig.Main.SettingsViewModel.SelectedSensor = TCJ;
-            rig.Device.WriteFloat(256, 25.25f);
-            rig.Device.WriteFloat(258, 24.5f);
-
             rig.Main.FactoryCalibration();
             var step = Assert.IsAssignableFrom<FactoryCalibrationViewModel>(rig.Step);
             ((dynamic)step).DoCalibrationCommand.Execute(null);
             rig.PumpUntil(() => rig.Step is SignalCheckingViewModel);
+        }
 
-            var channels = rig.Tree.Inputs.Sensors[0].Channels;
-            Assert.Equal(24.5, channels[1].CalibrationAlgorithm.CalibrationCoefficients[0].XValue);
-            Assert.Equal(25f, rig.Device.ReadCoefficient(0x421));
-            Assert.Equal(25f, rig.Device.ReadCoefficient(0x441));
+        [Fact]
+        public void Factory_calibration_writes_TCJ_offsets_whatever_sensor_the_settings_show()
+        {
+            using var rig = new Rig();
+            rig.Main.SettingsViewModel.SelectedInOutputIndex = 1;
+            rig.Device.Coefficients[0x821] = new ushort[] { 0x3F80, 0x4000 }; // 1.0019531f
+            rig.Device.WriteFloat(256, 23f);
+            rig.Device.WriteFloat(258, 27.5f);
+
+            FactoryCalibration(rig);
+            Assert.Equal(2f, rig.Device.ReadCoefficient(0x421));
+            Assert.Equal(-2.5f, rig.Device.ReadCoefficient(0x441));
+            Assert.Equal(1.0019531f, rig.Device.ReadCoefficient(0x821));
+
+            // With TCJ selected, only the chosen channel.
+            ((SignalCheckingViewModel)rig.Step).Next();
+            rig.PumpUntil(() => rig.Step is CalibrationSettingsViewModel, 15000);
+            var settings = rig.Main.SettingsViewModel;
+            settings.SelectedInOutputIndex = 0;
+            settings.SelectedChannel = "Channel 1";
+            rig.Device.WriteFloat(256, 24f);
+            FactoryCalibration(rig);
+            Assert.Equal(1f, rig.Device.ReadCoefficient(0x421));
+            Assert.Equal(-2.5f, rig.Device.ReadCoefficient(0x441));
         }
 
         [Fact]

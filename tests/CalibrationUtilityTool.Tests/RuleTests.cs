@@ -206,8 +206,8 @@ namespace CalibrationUtilityTool.Tests
             Assert.True(CalibrationCalculator.Create("Channel 1", TypeAlgorithm.Quadratic).CalculateCoefficients(three, Points(0, 1, 1, 2, 2, 5, 3, 10)));
             Assert.Equal(new[] { 1.0, 0.0, 1.0 }, three.Select(c => (double)c.Value), new Tolerance(1e-9));
             var one = new List<CalibrationCoefficient> { Coefficient("T0", 0, 0, 10) };
-            Assert.True(CalibrationCalculator.Create("Channel 1", TypeAlgorithm.Constant).CalculateCoefficients(one, Points(9, 24, 11, 26)));
-            Assert.Equal(25.0, one[0].Value);
+            Assert.True(CalibrationCalculator.Create("Channel 1", TypeAlgorithm.Constant).CalculateCoefficients(one, Points(23, 25, 27.5, 25)));
+            Assert.Equal(-0.25, one[0].Value);
 
             Assert.False(CalibrationCalculator.Create("Output 1", TypeAlgorithm.Linear).CalculateCoefficients(two, Points(4, 4)));
             Assert.False(CalibrationCalculator.Create("Output 1", TypeAlgorithm.Linear).CalculateCoefficients(two, Points(4, 4, 4, 20)));
