@@ -210,18 +210,19 @@ namespace CalibrationUtilityTool.Tests
             CalibrateRFrom(rig, Start<MeasurementViewModel>(rig, 0, R, "Channel 1"), registers: new ushort[] { 260 });
             ((CalibrationResultsViewModel)rig.Step).Next();
             rig.PumpUntil(() => rig.Step is SignalCheckingViewModel);
-            var written = new[] { 0x821, 0x822, 0x823 }.Select(rig.Device.ReadCoefficient).ToArray();
+            float[] Channel1Coefficients() => new[] { 0x821, 0x822, 0x823 }.Select(rig.Device.ReadCoefficient).ToArray();
+            var written = Channel1Coefficients();
             Assert.NotEqual(1.0019531f, written[1]);
             ((SignalCheckingViewModel)rig.Step).Cancel();
             Assert.Equal(7, rig.Device.Registers[ModeChannel1]);
-            Assert.Equal(written, new[] { 0x821, 0x822, 0x823 }.Select(rig.Device.ReadCoefficient));
+            Assert.Equal(written, Channel1Coefficients());
 
             // ... and a second calibration in the same run, canceled, puts them back.
             step = Start<MeasurementViewModel>(rig, 0, R, "Channel 1");
             rig.PumpUntil(() => step.NextButtonIsEnabled);
             Assert.Equal(1f, rig.Device.ReadCoefficient(0x822));
             step.Cancel();
-            Assert.Equal(written, new[] { 0x821, 0x822, 0x823 }.Select(rig.Device.ReadCoefficient));
+            Assert.Equal(written, Channel1Coefficients());
         }
 
         [Fact]
