@@ -74,7 +74,7 @@ namespace CalibrationUtilityTool.Managers
             catch (Exception unexpectedException)
             {
                 JalmenexLogging.LogErrorException(type, "BackupChannelSettings",
-                    string.Format(Resources.ChannelSettingsBackupError, CurrentChannelName) + "\n",
+                    string.Format(Resources.ChannelSettingsBackupError, CurrentChannelName, string.Empty) + "\n",
                     unexpectedException, unexpectedException.Message);
                 throw;
             }

@@ -76,7 +76,7 @@ namespace CalibrationUtilityTool.Managers {
             }
             catch (Exception ex) {
                 JalmenexLogging.LogErrorException(thisType, "InitializeChannelSettings",
-                    string.Format(Resources.ChannelSettingsInitializeError, CurrentChannelName) + "\n", ex, ex.Message);
+                    string.Format(Resources.ChannelSettingsInitializeError, CurrentChannelName, string.Empty) + "\n", ex, ex.Message);
                 throw;
             }
 

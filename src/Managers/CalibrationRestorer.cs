@@ -72,7 +72,7 @@ namespace CalibrationUtilityTool.Managers {
             }
             catch (Exception ex) {
                 JalmenexLogging.LogErrorException(thisType, "RestoreChannelSettings",
-                    string.Format(Resources.ChannelSettingsRestoreError, CurrentChannelName) + "\n", ex, ex.Message);
+                    string.Format(Resources.ChannelSettingsRestoreError, CurrentChannelName, string.Empty) + "\n", ex, ex.Message);
             }
         }
 

@@ -126,13 +126,12 @@ namespace CalibrationUtilityTool.Managers {
                 var readWriteResult = await service.SetSignalAsync(new[] {signal});
                 JalmenexLogging.LogDebugMessage(thisType, "SetSignal", string.Empty,
                     "Setting signal value result = " + readWriteResult.Status, string.Empty);
-                // YValue is recorded only for an Ok status. Any other status leaves YValue
-                // unchanged and still returns true, so callers that need the write confirmed
-                // cannot rely on the return value alone.
+                // YValue is recorded, and true returned, only for an Ok status. Any other status
+                // leaves YValue unchanged and returns false.
                 if (readWriteResult.Status == ReadWriteStatus.Ok) {
                     calibrationCoefficients[currentCalibrationPointIndex].YValue = currentCalibrationPoint.Value;
                 }
-                isSuccess = true;
+                isSuccess = readWriteResult.Status == ReadWriteStatus.Ok;
             }
             catch (SignalServiceException ex) {
                 JalmenexLogging.LogErrorException(thisType, "SetSignal",

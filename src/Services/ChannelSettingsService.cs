@@ -48,9 +48,8 @@ namespace CalibrationUtilityTool.Services
             try
             {
                 var result = await InitializationService.InitializeAsync(parameters);
-                // Only partial or failed writes are collected; any other status counts as success.
-                if (result.Status == ReadWriteStatus.SomethingWriten
-                    || result.Status == ReadWriteStatus.ValueNotWriten)
+                // Any status but Ok collects the parameters that were not written.
+                if (result.Status != ReadWriteStatus.Ok)
                 {
                     failedParameters = result.GetFailedParameterList();
                 }
@@ -112,8 +111,7 @@ namespace CalibrationUtilityTool.Services
             try
             {
                 var result = await BackupService.RestoreDataAsync(parameters);
-                if (result.Status == ReadWriteStatus.SomethingWriten
-                    || result.Status == ReadWriteStatus.ValueNotWriten)
+                if (result.Status != ReadWriteStatus.Ok)
                 {
                     failedParameters = result.GetFailedParameterList();
                 }

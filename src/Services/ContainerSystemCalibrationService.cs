@@ -150,16 +150,16 @@ namespace CalibrationUtilityTool.Services
 			((ModbusCommunication)valueParameter.Communication).Length                     = 2u;
 
 			var accessResult = await Device.WriteParameters(new[] {accessParameter});
-			// Only DataError and ConnectionError count as failures; any other status lets the read
-			// go ahead.
-			if ((accessResult.Status == ReadWriteStatus.DataError) || (accessResult.Status == ReadWriteStatus.ConnectionError))
+			// Any status but Ok is a failure: the value register would still serve another
+			// coefficient.
+			if (accessResult.Status != ReadWriteStatus.Ok)
 			{
 				throw new Exception("Access parameter write error");
 			}
 
 			var valueResult = await Device.ReadParameters(new[] {valueParameter});
-			// An empty result is the only read failure checked here.
-			if (!valueResult.Any())
+			// An empty result (no answer) or a null value (the read was refused) is a failure.
+			if (!valueResult.Any() || valueResult.First().Value == null)
 			{
 				throw new Exception("Value parameter read error");
 			}
@@ -188,13 +188,13 @@ namespace CalibrationUtilityTool.Services
 			((ModbusCommunication)valueParameter.Communication).Length                     = 2u;
 
 			var accessResult = await Device.WriteParameters(new [] {accessParameter});
-			if((accessResult.Status == ReadWriteStatus.DataError) || (accessResult.Status == ReadWriteStatus.ConnectionError))
+			if(accessResult.Status != ReadWriteStatus.Ok)
 			{
 				throw new Exception("Access parameter write error");
 			}
 
 			var valueResult = await Device.WriteParameters(new[] { valueParameter });
-			if ((valueResult.Status == ReadWriteStatus.DataError) || (valueResult.Status == ReadWriteStatus.ConnectionError))
+			if (valueResult.Status != ReadWriteStatus.Ok)
 			{
 				throw new Exception("Value parameter write error");
 			}

@@ -1,6 +1,9 @@
 // One test for each job the technician runs, through the real view models on the device stand-in.
 using System.ComponentModel;
 using System.Globalization;
+using Calibration.Configuration.CalibrationTree;
+using Calibration.Configuration.CalibrationTree.ContainerSystem;
+using Calibration.Configuration.Communications;
 using CalibrationUtilityTool.Localization.Properties;
 using CalibrationUtilityTool.Models;
 using CalibrationUtilityTool.ViewModels.CalibrationViewModels;
@@ -144,6 +147,11 @@ namespace CalibrationUtilityTool.Tests
             Assert.Equal(20.0, c[1].YValue);
             Assert.Equal(16 / 16.05, (double)c[1].Value, 9);
             Assert.Equal(4 - 4.05 * 16 / 16.05, (double)c[0].Value, 9);
+
+            // The device stops answering before the next point's signal is set: the step cancels.
+            step = Start<MeasurementOutputsViewModel>(rig, 1, "I (current output)", Resources.AllChannels);
+            PressNext(rig, step, r => { r.Device.Dispose(); step.TargetSignal.Value = 4.05; });
+            rig.PumpUntil(() => rig.Step is CalibrationSettingsViewModel);
         }
 
         [Fact]
@@ -164,8 +172,11 @@ namespace CalibrationUtilityTool.Tests
             Assert.Contains(rig.Notifications.Shown, n => n.Message.Contains("Channel 2"));
 
             var checking = (SignalCheckingViewModel)rig.Step;
+            // Channel 1 gets no answer; channel 2's reading still lands in its own row.
+            ((ModbusCommunication)rig.Tree.Inputs.Sensors[1].Channels[0].Signal.Communication).Register = 65535;
             rig.Device.WriteFloat(262, 55.5f);
             rig.PumpUntil(() => checking.Signals[1].Signal.Value == 55.5.ToString());
+            Assert.NotEqual(55.5.ToString(), checking.Signals[0].Signal.Value);
             Assert.Equal(5, rig.Device.Registers[ModeChannel2]);
             checking.Next();
             rig.PumpUntil(() => rig.Step is CalibrationSettingsViewModel, 15000);
@@ -288,6 +299,19 @@ namespace CalibrationUtilityTool.Tests
             FactoryCalibration(rig);
             Assert.Equal(1f, rig.Device.ReadCoefficient(0x421));
             Assert.Equal(-2.5f, rig.Device.ReadCoefficient(0x441));
+
+            // A channel with two points has both measured before its coefficients are calculated.
+            ((SignalCheckingViewModel)rig.Step).Cancel();
+            var algorithm = rig.Tree.Inputs.Sensors[0].Channels[0].CalibrationAlgorithm;
+            algorithm.Type = "Linear";
+            algorithm.CalibrationPoints.Add(new CalibrationPoint { Value = 50 });
+            algorithm.CalibrationCoefficients.Add(new CalibrationCoefficient { Name = "T1", DefaultValue = 1.0, Error = 5,
+                AccessRule = new ContainerSystemParameter { Type = "Container system rule", AccessParameter = new AccessParameter { AccessCode = new AccessCode { Param1 = 1, Param2 = 1, Param3 = 2 } } } });
+            var readings = new Queue<float>(new[] { 23f, 43f });
+            rig.Dialogs["MeasuringProcessDialogService"].Answer = vm => { if (vm is MeasuringProcessViewModel) rig.Device.WriteFloat(256, readings.Dequeue()); };
+            FactoryCalibration(rig);
+            Assert.Equal(-3.75f, rig.Device.ReadCoefficient(0x421));
+            Assert.Equal(1.25f, rig.Device.ReadCoefficient(0x422));
         }
 
         [Fact]
@@ -307,6 +331,18 @@ namespace CalibrationUtilityTool.Tests
             Assert.Equal(2, table.Rows.Count);
             Assert.Equal("Channel 2", table.Rows[1][0]);
             Assert.Equal(((double)(decimal)BitConverter.Int32BitsToSingle(0x40000842)).ToString(), table.Rows[1]["R A1"]);
+
+            // A sensor lacking a channel, or with none, leaves its cells empty; no sensors, no rows.
+            rig.Tree.Inputs.Sensors[1].Channels.RemoveAt(1);
+            rig.Tree.Inputs.Sensors.Add(new Sensor { FullName = "E", SensorName = "E", Channels = new List<Channel>() });
+            rig.Await(rig.Main.CalibrationCoefficients());
+            table = rig.Main.CoefficientsViewModel.CalibrationParameters;
+            Assert.Equal(2, table.Rows.Count);
+            Assert.Equal(DBNull.Value, table.Rows[1]["R A1"]);
+            rig.Main.SettingsViewModel.SelectedInOutputIndex = 1;
+            rig.Tree.Outputs.Sensors.Clear();
+            rig.Await(rig.Main.CalibrationCoefficients());
+            Assert.Empty(rig.Main.CoefficientsViewModel.CalibrationParameters.Rows);
         }
 
         [Fact]

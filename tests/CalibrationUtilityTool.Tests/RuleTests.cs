@@ -12,6 +12,8 @@ using CalibrationUtilityTool.Managers;
 using CalibrationUtilityTool.Models;
 using CalibrationUtilityTool.Scaling;
 using CalibrationUtilityTool.Services;
+using CalibrationUtilityTool.ViewModels.CalibrationViewModels;
+using DevExpress.Mvvm;
 using Xunit;
 
 namespace CalibrationUtilityTool.Tests
@@ -136,6 +138,20 @@ namespace CalibrationUtilityTool.Tests
             Assert.Throws<CalibrationServiceException>(() => rig.Await(CalibrationReader.Create(device, "Channel 1", type).ReadCalibrationCoefficients(coefficients)));
             Assert.False(rig.Await(CalibrationSetter.Create(device, "Channel 1", type).SetCalibrationCoefficients(coefficients)));
             rig.Await(CalibrationRestorer.Create(device, "Channel 1", type).RestoreCalibrationCoefficients(coefficients));
+
+            var settings = rig.Tree.Inputs.Sensors[0].Channels[0].Settings;
+            settings.ForEach(setting => setting.BackupValue = setting.DefaultValue);
+            Assert.Throws<ChannelSettingsServiceException>(() => rig.Await(CalibrationInitializer.Create(device, "Channel 1", type).InitializeChannelSettings(settings)));
+            Assert.Throws<ChannelSettingsServiceException>(() => rig.Await(new ChannelSettingsService(device).RestoreChannelSettingsAsync(settings)));
+        }
+
+        [Fact]
+        public void Measuring_dialog_closes_with_no_result_when_its_work_fails()
+        {
+            using var rig = new Rig();
+            var dialog = MeasuringProcessViewModel.Create(() => throw new InvalidOperationException(), 0);
+            rig.Dialogs["MeasuringProcessDialogService"].ShowDialog(new List<UICommand>(), string.Empty, dialog);
+            Assert.False(dialog.FuncResult);
         }
 
         [Fact]

@@ -215,32 +215,35 @@ namespace CalibrationUtilityTool.ViewModels.CalibrationViewModels
                     await Cancel();
                     return;
                 }
-                // Калибровка на канале
-                if (!await StartCalibrationAsync())
+                // Every point of the channel is measured in turn; the index goes back to 0 once the
+                // coefficients are calculated after the last one, which ends this loop.
+                do
                 {
-                    await Cancel();
-                    return;
-                }
-                // Расчитываем коэффициенты после получения последнего сигнала 
-                if(!IsNextCalibrationPointExist()) 
-                {
-                    // Запуск процесса расчета коэффициентов
-                    if (!await CalculateCoefficientsOnChannel())
+                    // Калибровка на канале
+                    if (!await StartCalibrationAsync())
                     {
                         await Cancel();
                         return;
                     }
-                    // Обнуляем индекс калиброваочной точки
-                    CurrentCalibrationPointIndex = 0;
+                    // Расчитываем коэффициенты после получения последнего сигнала 
+                    if(!IsNextCalibrationPointExist()) 
+                    {
+                        // Запуск процесса расчета коэффициентов
+                        if (!await CalculateCoefficientsOnChannel())
+                        {
+                            await Cancel();
+                            return;
+                        }
+                        // Обнуляем индекс калиброваочной точки
+                        CurrentCalibrationPointIndex = 0;
+                    }
+                    // Иначе переходим к следующей 
+                    else 
+                    {
+                        CurrentCalibrationPointIndex++;
+                    }
                 }
-                // Иначе переходим к следующей 
-                else 
-                {
-                    // The index is not reset here and carries into the next loop pass, so the next
-                    // channel in ChannelsList is processed at the following point index. It is
-                    // reset to 0 only after coefficients are calculated.
-                    CurrentCalibrationPointIndex++;
-                }
+                while (CurrentCalibrationPointIndex != 0);
             }
             // Coefficients are written to the device only after the loop finishes. Any earlier
             // failure returns through Cancel, so nothing reaches this write step in that case.

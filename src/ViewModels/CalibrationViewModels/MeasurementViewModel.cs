@@ -381,12 +381,12 @@ namespace CalibrationUtilityTool.ViewModels.CalibrationViewModels
                     CurrentChannelName = ChannelsList[ChannelsList.FindIndex(item => item == CurrentChannelName) + 1];
                     isNextChannelExist = true;
 
-                    // After a failed preparation Cancel has already swapped the view, yet
-                    // execution falls through and still resets the index and re-enables the
-                    // buttons.
+                    // After a failed preparation Cancel has already swapped the view, so nothing
+                    // more is done on this session.
                     if (!await PrepareChannelForCalibration())
                     {
                         Cancel();
+                        return;
                     }
                 }
 

@@ -70,11 +70,11 @@ namespace CalibrationUtilityTool.ViewModels.CalibrationViewModels
             if (WorkFunc != null)
             {
                 // Runs the work on the thread pool and returns to the UI context to close the
-                // dialog; a faulted task makes t.Result throw there.
+                // dialog; a faulted or canceled task closes it with a false result.
                 Task.Run(WorkFunc)
                     .ContinueWith(t =>
                     {
-                        FuncResult = t.Result;
+                        FuncResult = t.Status == TaskStatus.RanToCompletion && t.Result;
                         Close();
                     }, TaskScheduler.FromCurrentSynchronizationContext());
             }

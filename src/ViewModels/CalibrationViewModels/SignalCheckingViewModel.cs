@@ -197,13 +197,14 @@ namespace CalibrationUtilityTool.ViewModels.CalibrationViewModels
         #region Polling
 
         /// <summary>
-        /// Runs until IsPolling is cleared; the flag is checked only before each channel, so one
-        /// in-flight measurement can still finish after Next or Cancel.
+        /// Runs until IsPolling is cleared, or not at all with no channel to poll; the flag is
+        /// checked only before each channel, so one in-flight measurement can still finish after
+        /// Next or Cancel.
         /// </summary>
         private async void Polling()
         {
             IsPolling = true;
-            while (true)
+            while (ChannelsList.Any())
             {
                 // The index restarts every pass so readings land in the same rows of Signals,
                 // which is built from ChannelsList in the same order.
@@ -216,12 +217,13 @@ namespace CalibrationUtilityTool.ViewModels.CalibrationViewModels
                     }
                     CurrentChannelName = channelName;
                     await GetSignalValue();
-                    // The index advances only when a value is read, so a channel with no value
-                    // makes the next reading go into its row instead.
+                    // The index advances for every channel; a channel with no value keeps the
+                    // last reading in its row.
                     if (Signal.Value != null)
                     {
-                        Signals[channelIndex++].Signal.Value = Signal.Value.ToString();
+                        Signals[channelIndex].Signal.Value = Signal.Value.ToString();
                     }
+                    channelIndex++;
                 }
             }
         }

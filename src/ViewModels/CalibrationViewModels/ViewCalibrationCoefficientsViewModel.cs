@@ -137,9 +137,9 @@ namespace CalibrationUtilityTool.ViewModels.CalibrationViewModels
             foreach (var sensor in Sensors)
             {
                 // Column headers come from the first channel of each sensor, so every channel of
-                // that sensor is assumed to have the same coefficient names. If a sensor has no
-                // channels, the null from FirstOrDefault throws when foreach runs.
-                foreach (var calibrationCoefficient in sensor.Channels.FirstOrDefault()?.CalibrationAlgorithm.CalibrationCoefficients)
+                // that sensor is assumed to have the same coefficient names. A sensor with no
+                // channels adds no column.
+                foreach (var calibrationCoefficient in sensor.Channels.FirstOrDefault()?.CalibrationAlgorithm.CalibrationCoefficients ?? Enumerable.Empty<CalibrationCoefficient>())
                 {
                     // The header is "SensorName CoefficientName", for example "S1 Offset".
                     // InitRows rebuilds this same string to find the cell, so the two formats must
@@ -163,8 +163,8 @@ namespace CalibrationUtilityTool.ViewModels.CalibrationViewModels
         private async Task InitRows(DataTable table)
         {
             // Rows follow the channels of the first sensor; channels that exist only in other
-            // sensors get no row.
-            foreach (var chennel in Sensors?.FirstOrDefault()?.Channels)
+            // sensors get no row, and with no sensor there is no row at all.
+            foreach (var chennel in Sensors?.FirstOrDefault()?.Channels ?? Enumerable.Empty<Channel>())
             {
                 var newRow = table.NewRow();
                 // CurrentChannelName is state shared with ReadChannel, so it must be set before
@@ -182,10 +182,10 @@ namespace CalibrationUtilityTool.ViewModels.CalibrationViewModels
                         return;
                     }
 
-                    // The channel is matched by full name. If this sensor lacks it, the null
-                    // result makes the foreach throw.
+                    // The channel is matched by full name. If this sensor lacks it, its cells stay
+                    // empty.
                     var channel = sensor.Channels.FirstOrDefault(chan => chan.ChannelName.FullName == CurrentChannelName);
-                    foreach (var calibrationCoefficient in channel?.CalibrationAlgorithm.CalibrationCoefficients)
+                    foreach (var calibrationCoefficient in channel?.CalibrationAlgorithm.CalibrationCoefficients ?? Enumerable.Empty<CalibrationCoefficient>())
                     {
                         newRow[sensor.SensorName + " " + calibrationCoefficient.Name] = calibrationCoefficient.Value.ToString();
                     }
@@ -206,8 +206,9 @@ namespace CalibrationUtilityTool.ViewModels.CalibrationViewModels
             var reader = CalibrationReader.Create(Device, CurrentChannelName, CalibrationServiceType);
             try
             {
+                // A sensor that lacks the channel has nothing to read.
                 var calibrationCoefficients = CalibrationTreeSelector.GetCalibrationCoefficients(sensor, CurrentChannelName);
-                await reader.ReadCalibrationCoefficients(calibrationCoefficients);
+                await reader.ReadCalibrationCoefficients(calibrationCoefficients ?? Enumerable.Empty<CalibrationCoefficient>());
             }
             catch (Exception)
             {
