@@ -130,8 +130,8 @@ namespace CalibrationUtilityTool.Managers {
                 // leaves YValue unchanged and returns false.
                 if (readWriteResult.Status == ReadWriteStatus.Ok) {
                     calibrationCoefficients[currentCalibrationPointIndex].YValue = currentCalibrationPoint.Value;
+                    isSuccess = true;
                 }
-                isSuccess = readWriteResult.Status == ReadWriteStatus.Ok;
             }
             catch (SignalServiceException ex) {
                 JalmenexLogging.LogErrorException(thisType, "SetSignal",
