@@ -102,6 +102,13 @@ namespace CalibrationUtilityTool.Tests
         public FakeNotificationService Notifications { get; } = new();
         public Dictionary<string, FakeDialogService> Dialogs { get; } = new();
 
+        /// <summary>
+        /// The device stand-in answers on pool threads while Device blocks pool threads on its
+        /// socket calls (1 s time-outs); with the pool's start-up minimum of one thread per core,
+        /// an answer could wait past the time-out.
+        /// </summary>
+        static Rig() => ThreadPool.SetMinThreads(8, 8);
+
         public Rig(bool deviceRunning = true)
         {
             Device = new ModbusDeviceSimulator(0);
