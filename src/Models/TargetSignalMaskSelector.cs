@@ -28,36 +28,36 @@ namespace CalibrationUtilityTool.Models
             switch (IoType)
             {
                 case IOType.Inputs:
-                    var sensor =
+                    var inputSensor =
                         CalibrationTree.Inputs.Sensors.FirstOrDefault(
                             s => s.FullName == selectedSensor.FullName);
                     // Inputs take the value type from the first channel's signal. A missing sensor
                     // or an empty channel list leaves it null, which SelectMask rejects.
-                    var valueType = sensor?.Channels
+                    var inputValueType = inputSensor?.Channels
                         .FirstOrDefault()?
                         .Signal
                         .ValueType;
-                    var accuracy =
+                    var inputAccuracy =
                         CalibrationTree.Inputs.Sensors.FirstOrDefault(
                             s => s.FullName == selectedSensor.FullName)?.Accuracy ?? 0;
                     // An accuracy of 0, or a sensor that was not found, falls back to 3 decimal
                     // places.
-                    return SelectMask(valueType, accuracy == 0 ? 3 : accuracy);
+                    return SelectMask(inputValueType, inputAccuracy == 0 ? 3 : inputAccuracy);
                 case IOType.Outputs:
-                    var sensor2 =
+                    var outputSensor =
                         CalibrationTree.Outputs.Sensors.FirstOrDefault(
                             s => s.FullName == selectedSensor.FullName);
                     // Outputs take it from the first setting whose runtime type is exactly
                     // SignalSetting, so subclasses of SignalSetting do not match.
-                    var valueType2 = sensor2?.Channels
+                    var outputValueType = outputSensor?.Channels
                         .FirstOrDefault()?
                         .Settings
                         .FirstOrDefault(setting => setting.GetType() == typeof(SignalSetting))?
                         .ValueType;
-                    var accuracy2 =
+                    var outputAccuracy =
                         CalibrationTree.Outputs.Sensors.FirstOrDefault(
                             s => s.FullName == selectedSensor.FullName)?.Accuracy ?? 0;
-                    return SelectMask(valueType2, accuracy2 == 0 ? 3 : accuracy2);
+                    return SelectMask(outputValueType, outputAccuracy == 0 ? 3 : outputAccuracy);
 
                 default:
                     throw new ArgumentOutOfRangeException(nameof(IoType), IoType, null);
