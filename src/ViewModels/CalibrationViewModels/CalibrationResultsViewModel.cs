@@ -291,12 +291,12 @@ namespace CalibrationUtilityTool.ViewModels.CalibrationViewModels
             foreach (string channelName in ChannelsList)
             {
                 CurrentChannelName = channelName;
-                bool flag = true;
+                bool areCoefficientsNotError = true;
                 foreach (CalibrationCoefficient calibrationCoefficient in CalibrationCoefficients)
                 {
-                    flag &= !calibrationCoefficient.IsError;
+                    areCoefficientsNotError &= !calibrationCoefficient.IsError;
                 }
-                if (!flag)
+                if (!areCoefficientsNotError)
                 {
                     errorChannels.Add(CurrentChannelName);
                 }
@@ -370,14 +370,14 @@ namespace CalibrationUtilityTool.ViewModels.CalibrationViewModels
             foreach (string channelName in ChannelsList)
             {
                 CurrentChannelName = channelName;
-                bool flag = true;
+                bool areCoefficientsNotError = true;
                 CalibrationSetter calibrationSetter = CalibrationSetter.Create(Device, CurrentChannelName, CalibrationServiceType);
                 CalibrationRestorer calibrationRestorer = CalibrationRestorer.Create(Device, CurrentChannelName, CalibrationServiceType);
                 foreach (CalibrationCoefficient calibrationCoefficient in CalibrationCoefficients)
                 {
-                    flag &= !calibrationCoefficient.IsError;
+                    areCoefficientsNotError &= !calibrationCoefficient.IsError;
                 }
-                if (flag)
+                if (areCoefficientsNotError)
                 {
                     if (await calibrationSetter.SetCalibrationCoefficients(CalibrationCoefficients))
                     {
