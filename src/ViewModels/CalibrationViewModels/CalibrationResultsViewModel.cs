@@ -408,8 +408,8 @@ namespace CalibrationUtilityTool.ViewModels.CalibrationViewModels
                     channels.AppendLine("- " + channelsListItem);
                 }
                 ParentViewModel.NotificationService.CreateCustomNotification(
-                                        new NotificationViewModel(Localization.Properties.Resources.NotificationSetCoefficientsSuccessTitle,
-                                        string.Format(Localization.Properties.Resources.NotificationSetCoefficientsSuccessMessage, channels, Device.DeviceName), true))
+                                        new NotificationViewModel(Resources.NotificationSetCoefficientsSuccessTitle,
+                                        string.Format(Resources.NotificationSetCoefficientsSuccessMessage, channels, Device.DeviceName), true))
                                         .ShowAsync();
             }
             if (errorChannels.Any())
@@ -420,8 +420,8 @@ namespace CalibrationUtilityTool.ViewModels.CalibrationViewModels
                     channels.AppendLine("- " + channelsListItem);
                 }
                 ParentViewModel.NotificationService.CreateCustomNotification(
-                                        new NotificationViewModel(Localization.Properties.Resources.NotificationSetCoefficientsErrorTitle,
-                                        string.Format(Localization.Properties.Resources.NotificationSetCoefficientsErrorMessage, channels), false))
+                                        new NotificationViewModel(Resources.NotificationSetCoefficientsErrorTitle,
+                                        string.Format(Resources.NotificationSetCoefficientsErrorMessage, channels), false))
                                         .ShowAsync();
             }
         }

@@ -13,7 +13,7 @@ namespace CalibrationUtilityTool.ViewModels.CalibrationViewModels
     /// flags are plain properties that the caller reads after the dialog closes.
     /// </summary>
     [POCOViewModel]
-    public class RecalibrationViewModel : DevExpress.Mvvm.ViewModelBase
+    public class RecalibrationViewModel : ViewModelBase
     {
         public virtual string Channels { get; set; }
 
