@@ -59,11 +59,11 @@ namespace CalibrationUtilityTool.Managers {
             var thisType = GetType();
             var isSuccess = false;
             try {
-                var signalSetting = AlgorithmFactory
+                var calculationResult = AlgorithmFactory
                     .GetInstance(AlgorithmType)
                     .Calculate(checkPoints);
                 for (var i = 0; i < calibrationCoefficients.Count; i++) {
-                    calibrationCoefficients[i].Value = Convert.ToDouble(signalSetting.CalibrationCoeffsArray[i]);
+                    calibrationCoefficients[i].Value = Convert.ToDouble(calculationResult.CalibrationCoeffsArray[i]);
 
                     // A coefficient that reports IsError after its value is assigned is only
                     // logged with its own error text; the loop goes on and the method still
