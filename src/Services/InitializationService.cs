@@ -22,9 +22,9 @@ namespace CalibrationUtilityTool.Services
 		/// </summary>
 		public async Task<ReadWriteResult> InitializeAsync(IEnumerable<Parameter> parameters)
 		{
-			foreach (var calibrationValue in parameters)
+			foreach (var parameter in parameters)
 			{
-				calibrationValue.Value = calibrationValue.DefaultValue;
+				parameter.Value = parameter.DefaultValue;
 			}
 			return await Device.WriteParameters(parameters);
 		}
