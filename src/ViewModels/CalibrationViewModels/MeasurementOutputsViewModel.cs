@@ -280,7 +280,7 @@ namespace CalibrationUtilityTool.ViewModels.CalibrationViewModels
             bool isNextChannelExist = false;
             // This must run before the index changes, because the value is stored against the
             // current point index.
-            if (!StartCalibrationAsync())
+            if (!StartCalibration())
             {
                 Cancel();
                 return;
@@ -375,7 +375,7 @@ namespace CalibrationUtilityTool.ViewModels.CalibrationViewModels
             return CurrentCalibrationPoint != CurrentChannel.CalibrationAlgorithm.CalibrationPoints[CurrentChannel.CalibrationAlgorithm.CalibrationPoints.Count - 1];
         }
 
-        private bool StartCalibrationAsync()
+        private bool StartCalibration()
         {
             if (!GetYValue())
             {
