@@ -149,9 +149,9 @@ namespace CalibrationUtilityTool.ViewModels.CalibrationViewModels
             }
 
             // Every column is read-only, so the table only displays values.
-            foreach (var ch in table.Columns)
+            foreach (DataColumn column in table.Columns)
             {
-                ((DataColumn)ch).ReadOnly = true;
+                column.ReadOnly = true;
             }
         }
 
@@ -164,12 +164,12 @@ namespace CalibrationUtilityTool.ViewModels.CalibrationViewModels
         {
             // Rows follow the channels of the first sensor; channels that exist only in other
             // sensors get no row, and with no sensor there is no row at all.
-            foreach (var chennel in Sensors?.FirstOrDefault()?.Channels ?? Enumerable.Empty<Channel>())
+            foreach (var rowChannel in Sensors?.FirstOrDefault()?.Channels ?? Enumerable.Empty<Channel>())
             {
                 var newRow = table.NewRow();
                 // CurrentChannelName is state shared with ReadChannel, so it must be set before
                 // the sensor loop below reads each sensor.
-                CurrentChannelName = chennel.ChannelName.FullName;
+                CurrentChannelName = rowChannel.ChannelName.FullName;
 
                 newRow[Resources.Channels] = CurrentChannelName;
 
