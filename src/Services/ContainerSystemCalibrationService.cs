@@ -21,8 +21,8 @@ namespace CalibrationUtilityTool.Services
 	/// </summary>
 	public class ContainerSystemCalibrationService : ICalibrationCoefficientsService
 	{
-		public static readonly ushort CalibrationAccessRegistry = 0xF0B0; //61616
-		public static readonly ushort CalibrationValueRegistry = 0xF0B2; //61618
+		public static readonly ushort CalibrationAccessRegister = 0xF0B0; //61616
+		public static readonly ushort CalibrationValueRegister = 0xF0B2; //61618
 
 		private Device Device { get; }
 
@@ -146,7 +146,7 @@ namespace CalibrationUtilityTool.Services
 			var valueParameter = CreateDefaultParameter();
 			valueParameter.ValueType                                                       = ConfigValueType.float32_T.ToString();
 			((ModbusCommunication)valueParameter.Communication).ModbusReadCommand          = ModbusReadCommand.ReadOutputRegisters;
-			((ModbusCommunication)valueParameter.Communication).Register                   = CalibrationValueRegistry;
+			((ModbusCommunication)valueParameter.Communication).Register                   = CalibrationValueRegister;
 			((ModbusCommunication)valueParameter.Communication).Length                     = 2u;
 
 			var accessResult = await Device.WriteParameters(new[] {accessParameter});
@@ -184,7 +184,7 @@ namespace CalibrationUtilityTool.Services
 			valueParameter.Value                                                           = float.Parse(containerSystemParameter.Value.ToString().Replace(',', '.'), CultureInfo.InvariantCulture);
 			((ModbusCommunication)valueParameter.Communication).ModbusReadCommand          = ModbusReadCommand.ReadOutputRegisters;
 			((ModbusCommunication)valueParameter.Communication).ModbusWriteCommand         = ModbusWriteCommand.PresetMultipleRegisters;
-			((ModbusCommunication)valueParameter.Communication).Register                   = CalibrationValueRegistry;
+			((ModbusCommunication)valueParameter.Communication).Register                   = CalibrationValueRegister;
 			((ModbusCommunication)valueParameter.Communication).Length                     = 2u;
 
 			var accessResult = await Device.WriteParameters(new [] {accessParameter});
@@ -210,7 +210,7 @@ namespace CalibrationUtilityTool.Services
 			accessParameter.Value                                                  = Convert.ToUInt32(GetAccessCode(accessCode));
 			((ModbusCommunication)accessParameter.Communication).ModbusReadCommand = ModbusReadCommand.ReadOutputRegisters;
 			((ModbusCommunication)accessParameter.Communication).ModbusWriteCommand= ModbusWriteCommand.PresetMultipleRegisters;
-			((ModbusCommunication)accessParameter.Communication).Register          = CalibrationAccessRegistry;
+			((ModbusCommunication)accessParameter.Communication).Register          = CalibrationAccessRegister;
 			((ModbusCommunication)accessParameter.Communication).Length            = 2u;
 			return accessParameter;
 		}
