@@ -50,7 +50,7 @@ namespace CalibrationUtilityTool.Services
 				}
 				catch (Exception)
 				{
-					throw new CalibrationServiceException(((parameter as CalibrationCoefficient)?.Name));
+					throw new CalibrationServiceException((parameter as CalibrationCoefficient)?.Name);
 				}
 			}
 		}
@@ -67,11 +67,11 @@ namespace CalibrationUtilityTool.Services
 				{
 					((ContainerSystemParameter) ((parameter as CalibrationCoefficient)?.AccessRule)).Value = parameter.BackupValue;
 					parameter.Value = parameter.BackupValue;
-					await WriteParameterAsync(((ContainerSystemParameter)((parameter as CalibrationCoefficient)?.AccessRule)));
+					await WriteParameterAsync((ContainerSystemParameter)((parameter as CalibrationCoefficient)?.AccessRule));
 				}
 				catch (Exception)
 				{
-					throw new CalibrationServiceException(((parameter as CalibrationCoefficient)?.Name));
+					throw new CalibrationServiceException((parameter as CalibrationCoefficient)?.Name);
 				}
 			}
 		}
@@ -88,11 +88,11 @@ namespace CalibrationUtilityTool.Services
 				{
 					((ContainerSystemParameter) ((parameter as CalibrationCoefficient)?.AccessRule)).Value = parameter.DefaultValue;
 					parameter.Value = parameter.DefaultValue;
-					await WriteParameterAsync(((ContainerSystemParameter)((parameter as CalibrationCoefficient)?.AccessRule)));
+					await WriteParameterAsync((ContainerSystemParameter)((parameter as CalibrationCoefficient)?.AccessRule));
 				}
 				catch (Exception)
 				{
-					throw new CalibrationServiceException(((parameter as CalibrationCoefficient)?.Name));
+					throw new CalibrationServiceException((parameter as CalibrationCoefficient)?.Name);
 				}
 			}
 		}
@@ -107,12 +107,12 @@ namespace CalibrationUtilityTool.Services
 				try
 				{
 					((ContainerSystemParameter)((parameter as CalibrationCoefficient)?.AccessRule)).Value = parameter.Value;
-					await WriteParameterAsync(((ContainerSystemParameter)((parameter as CalibrationCoefficient)?.AccessRule)));
+					await WriteParameterAsync((ContainerSystemParameter)((parameter as CalibrationCoefficient)?.AccessRule));
 					((CalibrationCoefficient) parameter).WasSet = true;
 				}
 				catch (Exception)
 				{
-					throw new CalibrationServiceException(((parameter as CalibrationCoefficient)?.Name));
+					throw new CalibrationServiceException((parameter as CalibrationCoefficient)?.Name);
 				}
 			}
 		}
@@ -129,7 +129,7 @@ namespace CalibrationUtilityTool.Services
 				}
 				catch (Exception)
 				{
-					throw new CalibrationServiceException(((parameter as CalibrationCoefficient)?.Name));
+					throw new CalibrationServiceException((parameter as CalibrationCoefficient)?.Name);
 				}
 			}
 		}

@@ -57,7 +57,7 @@ namespace CalibrationUtilityTool.ViewModels.CalibrationViewModels
             Timeout = timeout;
             // Timeout is in milliseconds, shown in whole seconds: 2500 ms rounds to 2 (banker's
             // rounding of 2.5), 3600 ms to 4.
-            Counter = (Convert.ToInt32(Math.Round(Timeout / 1000.0)));
+            Counter = Convert.ToInt32(Math.Round(Timeout / 1000.0));
         }
 
         public static MeasuringProcessViewModel Create(Func<Task<bool>> workFunc, int timeout)
@@ -89,7 +89,7 @@ namespace CalibrationUtilityTool.ViewModels.CalibrationViewModels
             for (var i = Timeout - 1000; i > 0; i -= 1000)
             {
                 await Task.Delay(1000);
-                Counter = (Convert.ToInt32(Math.Round(i / 1000.0)));
+                Counter = Convert.ToInt32(Math.Round(i / 1000.0));
             }
         }
 
