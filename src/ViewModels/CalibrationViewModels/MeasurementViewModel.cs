@@ -456,7 +456,7 @@ namespace CalibrationUtilityTool.ViewModels.CalibrationViewModels
         {
             // Compares by reference with the last point, not by value, so points with equal values
             // are not mistaken for the last one.
-            return (object)CurrentCalibrationPoint != (object)CurrentChannel.CalibrationAlgorithm.CalibrationPoints[CurrentChannel.CalibrationAlgorithm.CalibrationPoints.Count - 1];
+            return CurrentCalibrationPoint != CurrentChannel.CalibrationAlgorithm.CalibrationPoints[CurrentChannel.CalibrationAlgorithm.CalibrationPoints.Count - 1];
         }
 
         private async Task<bool> StartCalibrationAsync()
