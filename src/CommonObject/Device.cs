@@ -80,7 +80,7 @@ namespace CalibrationUtilityTool.CommonObject
                         }
                     }
                 }
-                catch (Exception ex) when (ex is IOException || ex is SocketException || ex is AggregateException)
+                catch (Exception ex) when (IsConnectionFailure(ex))
                 {
                     result.Clear();
                 }
@@ -129,7 +129,7 @@ namespace CalibrationUtilityTool.CommonObject
                                 continue;
                             }
                         }
-                        catch (Exception ex) when (ex is IOException || ex is SocketException || ex is AggregateException)
+                        catch (Exception ex) when (IsConnectionFailure(ex))
                         {
                             failed.AddRange(items.Skip(index).Select(item => item.Name));
                             return new ReadWriteResult(ReadWriteStatus.ConnectionError, updated, failed);
@@ -230,6 +230,14 @@ namespace CalibrationUtilityTool.CommonObject
             {
                 return null;
             }
+        }
+
+        /// <summary>
+        /// The device did not answer: the connection failed, timed out or broke off.
+        /// </summary>
+        private static bool IsConnectionFailure(Exception ex)
+        {
+            return ex is IOException || ex is SocketException || ex is AggregateException;
         }
 
         private void Connect(TcpClient client)
